@@ -500,8 +500,8 @@ namespace SqlDBHelper
 , "Seventy", "Eighty", "Ninty"
 };
                 string[] wordPostion ={"Hundred", "Thousand",
-                "Million", "Billion"
-, "Trillion"
+                "Lakh", "Crore"
+, "Arab"
 };
                 int[] digits = new int[20];
                 int cnt = 0;
