@@ -381,7 +381,6 @@ namespace DRAVOMEX
                 var c = HttpContext.Current.Request.Cookies["DRAVOMEX"];
                 c.Expires = DateTime.Now.AddYears(-1);
                 HttpContext.Current.Response.Cookies.Add(c);
-                HttpContext.Current.Response.Cookies.Remove("DRAVOMEX");
                 c = null;
             }
 
@@ -394,7 +393,6 @@ namespace DRAVOMEX
                 var c = HttpContext.Current.Request.Cookies["ASP.NET_SessionId"];
                 c.Expires = DateTime.Now.AddYears(-1);
                 HttpContext.Current.Response.Cookies.Add(c);
-                HttpContext.Current.Response.Cookies.Remove("ASP.NET_SessionId");
                 c = null;
             }
         }
