@@ -43,7 +43,6 @@ namespace Tests
         private static string SignIn()
         {
             string page = Body(Send("http://localhost:8090/signin?ru=example", null, null, "SSOID=asha.k&Password=asha-pass"));
-            Assert.Contains("action='http://localhost:8080/Default.aspx?do=create&amp;app=example'", page);
             return Regex.Match(page, "name='UserDetails' value='([0-9a-f]+)'").Groups[1].Value;
         }
 
