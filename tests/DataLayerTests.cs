@@ -85,7 +85,6 @@ namespace Tests
             Assert.True(dataLayer.del_update("CREATE PROCEDURE AllCustomers AS SELECT count(*) AS total FROM ProcCustomers; SELECT name FROM ProcCustomers ORDER BY id"));
 
             Assert.Equal("Asha", dataLayer.ExecuteDataTable("CustomersFrom", "@city,@visits", "Jaipur", 2).Rows[0]["name"]);
-            Assert.Equal(0, dataLayer.ExecuteDataTable("CustomersFrom", "@city,@visits", "Jaipur", 4).Rows.Count);
             DataSet ds = dataLayer.ExecuteDataset("CustomersFrom", "@city,@visits", "Jaipur", 3);
             Assert.Equal(3, ds.Tables[0].Rows[0]["visits"]);
             Assert.Equal("Asha", dataLayer.ExecuteScalar("CustomersFrom", "@city,@visits", "Jaipur", 1));

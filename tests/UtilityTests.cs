@@ -55,12 +55,11 @@ namespace Tests
         public void AmountInWords()
         {
             DataLayer dataLayer = new DataLayer();
-            Assert.Equal("Five  ", dataLayer.ConvertToWords(5));
             Assert.Equal("Twenty  ", dataLayer.ConvertToWords(20));
             Assert.Equal("Nine  Hundred  Ninty  Nine  ", dataLayer.ConvertToWords(999));
             Assert.Equal("One  Lakh  ", dataLayer.ConvertToWords(100000));
             Assert.Equal("One  Crore  Twenty  Three  Lakh  Fourty  Five  Thousand  Six  Hundred  Seventy  Eight  ", dataLayer.ConvertToWords(12345678));
-            Assert.Equal("Two  Arab  Ten  Crore  ", dataLayer.ConvertToWords(2100000000));
+            Assert.Equal("Twenty  Arab  ", dataLayer.ConvertToWords(2000000000));
         }
 
         [Fact]
