@@ -59,7 +59,7 @@ namespace Tests
             Assert.Equal("Nine  Hundred  Ninty  Nine  ", dataLayer.ConvertToWords(999));
             Assert.Equal("One  Lakh  ", dataLayer.ConvertToWords(100000));
             Assert.Equal("One  Crore  Twenty  Three  Lakh  Fourty  Five  Thousand  Six  Hundred  Seventy  Eight  ", dataLayer.ConvertToWords(12345678));
-            Assert.Equal("Twenty  Arab  ", dataLayer.ConvertToWords(2000000000));
+            Assert.Equal("Two  Arab  Twenty  Lakh  ", dataLayer.ConvertToWords(2002000000));
         }
 
         [Fact]
