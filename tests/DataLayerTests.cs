@@ -101,7 +101,7 @@ namespace Tests
             Assert.Equal(2, all.Rows[0]["total"]);
             Assert.Equal(2, dataLayer.ExecuteDataset("AllCustomers", "", new object[0]).Tables[1].Rows.Count);
             Assert.Null(dataLayer.ExecuteDataTable("NoSuchProcedure"));
-            Assert.Equal(0, dataLayer.ExecuteNonQuery("NoSuchProcedure", "@a", 1));
+            Assert.Throws<SqlException>(() => dataLayer.ExecuteNonQuery("NoSuchProcedure", "@a", 1));
         }
     }
 }

@@ -130,7 +130,7 @@ namespace Tests
             Assert.True(CookieExpires(response, "tok2") < DateTime.UtcNow);
             response = Send(Example + "do=signout&ru=http://localhost:8080/", "DRAVOMEX=tok3", null, null);
             string page = Body(response);
-            Assert.Contains("action='http://localhost:8090/signout?ru=http://localhost:8080/' method='post'", page);
+            Assert.Contains("action='http://localhost:8090/signout?ru=http%3a%2f%2flocalhost%3a8080%2f' method='post'", page);
             Assert.Contains("name=\"userdetails\" value=\"tok3\"", page);
             Assert.True(CookieExpires(response, "tok3") < DateTime.UtcNow);
             Assert.Contains("name=\"userdetails\" value=\"\"", Body(Send(Example + "do=signout", null, null, null)));

@@ -29,7 +29,7 @@ namespace Tests
             string cipher = security.Encrypt("Pay 100 to Rāj");
             Assert.NotEqual("Pay 100 to Rāj", cipher);
             Assert.Equal("Pay 100 to Rāj", security.Decrypt(cipher.Replace("+", " ")));
-            Assert.False(string.IsNullOrEmpty(security.Decrypt("bm90IGEgY2lwaGVy")));
+            Assert.ThrowsAny<System.Exception>(() => security.Decrypt("bm90IGEgY2lwaGVy"));
         }
 
         [Fact]
@@ -68,7 +68,8 @@ namespace Tests
             DataLayer dataLayer = new DataLayer();
             Assert.Equal("dXNlcjE6cGFzcw==", dataLayer.EnryptString("user1:pass"));
             Assert.Equal("user1:pass", dataLayer.DecryptString("dXNlcjE6cGFzcw=="));
-            Assert.Equal(string.Empty, dataLayer.DecryptString("not base64!"));
+            Assert.Equal("José", dataLayer.DecryptString(dataLayer.EnryptString("José")));
+            Assert.Throws<System.FormatException>(() => dataLayer.DecryptString("not base64!"));
         }
     }
 }

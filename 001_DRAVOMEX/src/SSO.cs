@@ -282,7 +282,7 @@ namespace DRAVOMEX
         public void SSOSignoutWithRedirect(string token, string returnUrl)
         {
             ClearSessionCookies();
-            PostToken(Properties.Settings.Default.SSO_BASE_URL + "signout?ru=" + returnUrl, new Dictionary<string, string> { { "userdetails", token } });
+            PostToken(Properties.Settings.Default.SSO_BASE_URL + "signout?ru=" + HttpUtility.UrlEncode(returnUrl), new Dictionary<string, string> { { "userdetails", token } });
         }
 
         public void Login()

@@ -385,8 +385,7 @@ namespace SqlDBHelper
             }
             catch
             {
-
-                return retval = 0;
+                throw;
             }
         }
 
@@ -450,8 +449,18 @@ namespace SqlDBHelper
         private SqlDataReader ExecuteReader(CommandType commandType, string commandText, params SqlParameter[] commandParameters)
         {
             SqlConnection connection = new SqlConnection(_connectionString);
-            connection.Open();
-            return ExecuteReader(connection, commandType, commandText, commandParameters);
+
+            try
+            {
+                connection.Open();
+                return ExecuteReader(connection, commandType, commandText, commandParameters);
+            }
+            catch
+            {
+                connection.Close();
+                connection.Dispose();
+                throw;
+            }
         }
 
         private SqlDataReader ExecuteReader(SqlConnection connection, CommandType commandType, string commandText, params SqlParameter[] commandParameters)
@@ -601,7 +610,7 @@ namespace SqlDBHelper
             string encrypted = string.Empty;
             try
             {
-                byte[] b = System.Text.ASCIIEncoding.ASCII.GetBytes(strEncrypted);
+                byte[] b = System.Text.Encoding.UTF8.GetBytes(strEncrypted);
                 encrypted = Convert.ToBase64String(b);
             }
             catch (Exception ex)
@@ -620,11 +629,11 @@ namespace SqlDBHelper
             {
                 byte[] b;
                 b = Convert.FromBase64String(encrString);
-                decrypted = System.Text.ASCIIEncoding.ASCII.GetString(b);
+                decrypted = System.Text.Encoding.UTF8.GetString(b);
             }
-            catch (Exception ex)
+            catch
             {
-                ex.ToString();
+                throw;
             }
 
             return decrypted;

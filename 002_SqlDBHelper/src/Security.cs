@@ -65,9 +65,9 @@ namespace SqlDBHelper
                 }
                 return stringToEncrypt;
             }
-            catch (Exception ex)
+            catch
             {
-                return ex.Message;
+                throw;
             }
         }
 
@@ -97,9 +97,9 @@ namespace SqlDBHelper
                 }
                 return stringToDecrypt;
             }
-            catch (Exception ex)
+            catch
             {
-                return ex.Message;
+                throw;
             }
         }
 
@@ -109,9 +109,9 @@ namespace SqlDBHelper
             isKeyFound = false;
             for (int i = 0; i < queryString.Count; i++)
             {
-                if (!queryString.GetKey(i).ToLower().Equals(removeKey.ToLower()))
+                if (!string.Equals(queryString.GetKey(i), removeKey, StringComparison.OrdinalIgnoreCase))
                 {
-                    q = q + queryString.GetKey(i) + "=" + queryString.Get(i) + "&";
+                    q = q + System.Net.WebUtility.UrlEncode(queryString.GetKey(i)) + "=" + System.Net.WebUtility.UrlEncode(queryString.Get(i)) + "&";
                 }
                 else
                     isKeyFound = true;
