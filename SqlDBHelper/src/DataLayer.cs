@@ -35,11 +35,11 @@ namespace SqlDBHelper
                 {
                     Console.WriteLine(cs.Name);
                     Console.WriteLine(cs.ProviderName);
-                    Db_connect =Convert.ToString(_connectionString);
+                    Db_connect = _connectionString;
                 }
             }
 
-            return Convert.ToString(Db_connect);
+            return Db_connect;
 
 
         }
@@ -200,7 +200,6 @@ namespace SqlDBHelper
 
         public DataTable ExecuteDataTable(string spName, string sp_parameters, params Object[] parameterValues)
         {
-            int parameterCount = parameterValues == null ? -1 : parameterValues.GetUpperBound(0);
             SqlParameter[] commandParameters = null;
 
             DataSet ds;
@@ -282,8 +281,7 @@ namespace SqlDBHelper
 
         private SqlParameter[] GetParametersSetFromSp(string spName, string sp_parameters)
         {
-            string parameters = sp_parameters;
-            string[] arrParameters = parameters.Split(',');
+            string[] arrParameters = sp_parameters.Split(',');
 
             SqlConnection conn = new SqlConnection(_connectionString);
             SqlCommand cmd1 = new SqlCommand(spName, conn);
@@ -485,7 +483,6 @@ namespace SqlDBHelper
             
 
             SqlCommand cmd = new SqlCommand();
-            DataSet ds = new DataSet();
             SqlDataAdapter dataAdapter = null;
             PrepareCommand(cmd, connection, commandType, commandText, commandParameters);
             dataAdapter = new SqlDataAdapter(cmd);

@@ -43,7 +43,6 @@ namespace SqlDBHelper
         }
         public string Encrypt(string stringToEncrypt)
         {
-            string SaltKey = "SALT_KEY_PLACEHOLDER";
             try
             {
                 string VIKey = "ENCRYPTION_KEY_PLACEHOLDER";
@@ -73,7 +72,6 @@ namespace SqlDBHelper
 
         public string Decrypt(string stringToDecrypt)
         {
-            string SaltKey = "SALT_KEY_PLACEHOLDER";
             try
             {
                 string VIKey = "ENCRYPTION_KEY_PLACEHOLDER";
