@@ -512,21 +512,21 @@ namespace SqlDBHelper
                 int[] digits = new int[20];
                 int cnt = 0;
                 int isExactTens = 0;
-                int bitreader = 0;
+                int lastTwoDigits = 0;
                 string wordsinNumber = null;
-                long digittounderStand = value;
-                digits[0] = Convert.ToInt16(digittounderStand % 10);
-                digittounderStand = digittounderStand / 10;
-                digits[1] = Convert.ToInt16(digittounderStand % 10);
-                digittounderStand = digittounderStand / 10;
-                digits[2] = Convert.ToInt16(digittounderStand % 10);
-                digittounderStand = digittounderStand / 10;
+                long remainingValue = value;
+                digits[0] = Convert.ToInt16(remainingValue % 10);
+                remainingValue = remainingValue / 10;
+                digits[1] = Convert.ToInt16(remainingValue % 10);
+                remainingValue = remainingValue / 10;
+                digits[2] = Convert.ToInt16(remainingValue % 10);
+                remainingValue = remainingValue / 10;
                 k = 2;
-                while (digittounderStand > 0)
+                while (remainingValue > 0)
                 {
                     k = k + 1;
-                    digits[k] = Convert.ToInt16(digittounderStand % 100);
-                    digittounderStand = digittounderStand / 100;
+                    digits[k] = Convert.ToInt16(remainingValue % 100);
+                    remainingValue = remainingValue / 100;
                 }
                 for (; k > 2; k--)
                 {
@@ -577,16 +577,16 @@ namespace SqlDBHelper
                 }
                 if ((digits[1] * 10 + digits[0]) > 20)
                 {
-                    bitreader = digits[1] * 10 + digits[0];
-                    tempWords[j++] = twentyToNinety[bitreader / 10 - 2];
-                    if (bitreader % 10 > 0)
-                        tempWords[j++] = oneToNineteen[(bitreader % 10) - 1];
+                    lastTwoDigits = digits[1] * 10 + digits[0];
+                    tempWords[j++] = twentyToNinety[lastTwoDigits / 10 - 2];
+                    if (lastTwoDigits % 10 > 0)
+                        tempWords[j++] = oneToNineteen[(lastTwoDigits % 10) - 1];
                 }
                 else
                 {
-                    bitreader = digits[1] * 10 + digits[0];
-                    if (bitreader > 0)
-                        tempWords[j++] = oneToNineteen[(bitreader) - 1];
+                    lastTwoDigits = digits[1] * 10 + digits[0];
+                    if (lastTwoDigits > 0)
+                        tempWords[j++] = oneToNineteen[(lastTwoDigits) - 1];
                 }
 
 
